@@ -22,8 +22,11 @@ public sealed class UsageAlerts
         var alerts = new List<UsageAlert>();
         foreach (var window in snapshot.Windows)
         {
+            // The reset is keyed to the minute: older logs give it counted from each line's time,
+            // which moves by a second from line to line within the same period.
+            var resets = (window.ResetsAt?.ToUnixTimeSeconds() + 30) / 60 * 60;
             var crossed = thresholds.Where(t => window.UsedPercent >= t).Select(t =>
-                $"{snapshot.ProfileId}:{window.Kind.ToString().ToLowerInvariant()}:{t}:{window.ResetsAt?.ToUnixTimeSeconds()}");
+                $"{snapshot.ProfileId}:{window.Kind.ToString().ToLowerInvariant()}:{t}:{resets}");
             // Every level crossed is marked, but a jump past two levels at once alerts only once.
             if (crossed.Count(_fired.Add) == 0) continue;
             alerts.Add(new UsageAlert(

@@ -184,7 +184,7 @@ public sealed class UsageTests : IDisposable
         await Read(first);
         await Read(first);
         Assert.Single(alerts);
-        Assert.Equal([$"{id}:session:80:{reset.ToUnixTimeSeconds()}"], saved);
+        Assert.Equal([$"{id}:session:80:{(reset.ToUnixTimeSeconds() + 30) / 60 * 60}"], saved);
 
         using var restarted = Start(saved);
         restarted.AlertsEnabled = true;
