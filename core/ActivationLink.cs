@@ -6,7 +6,7 @@ namespace SessionsPro.Core;
 /// </summary>
 public abstract record ActivationLink
 {
-    public const string Scheme = "sessionsproforcodex";
+    private const string Scheme = "sessionsproforcodex";
 
     /// <summary>Activate this PC with the key.</summary>
     public sealed record Activate(string Key) : ActivationLink;
