@@ -48,20 +48,24 @@ internal sealed class SessionLogs
         return (Text(Get(root, "email")), Text(Get(Get(root, "https://api.openai.com/auth"), "chatgpt_plan_type")));
     }
 
-    /// <summary>The newest reading, looked for in the most recently written logs first: a resumed
-    /// session writes to the file it started in, so the folder dates don't order the readings.</summary>
+    /// <summary>The newest reading by its own time, looked for in the most recently written logs first:
+    /// a resumed session writes to the file it started in, so the folder dates don't order the readings,
+    /// and parallel sessions write other lines after their last reading, so neither do the write times.
+    /// A log last written before the best reading's time can't hold a newer one.</summary>
     private Reading? Newest(string sessions)
     {
         if (!Directory.Exists(sessions)) return null;
         var logs = new DirectoryInfo(sessions).EnumerateFiles("rollout-*.jsonl", SearchOption.AllDirectories)
             .OrderByDescending(f => f.LastWriteTimeUtc).ThenByDescending(f => f.Name);
+        Reading? best = null;
         foreach (var log in logs)
         {
+            if (best is not null && log.LastWriteTimeUtc < best.At.UtcDateTime) break;
             if (!_seen.TryGetValue(log.FullName, out var seen) || seen.Written != log.LastWriteTimeUtc || seen.Length != log.Length)
                 _seen[log.FullName] = seen = (log.LastWriteTimeUtc, log.Length, Last(log.FullName));
-            if (seen.Reading is not null) return seen.Reading;
+            if (seen.Reading is not null && (best is null || seen.Reading.At > best.At)) best = seen.Reading;
         }
-        return null;
+        return best;
     }
 
     /// <summary>The file's last token-count line with rate limits.</summary>

@@ -93,6 +93,19 @@ public sealed class UsageTests : IDisposable
     }
 
     [Fact]
+    public async Task NewestLineWinsAcrossParallelSessions()
+    {
+        var home = Home("a");
+        SignIn(home);
+        Log(home, "2025/01/02", Now.AddMinutes(-2), Limits(Now.AddMinutes(-10), 30, 5, ResetsAt(Now.AddHours(1))));
+        Log(home, "2025/01/02", Now.AddMinutes(-3), Limits(Now.AddMinutes(-4), 60, 5, ResetsAt(Now.AddHours(1))));
+
+        var s = await Meter(home);
+
+        Assert.Equal((60.0, Now.AddMinutes(-4)), (s.Session!.UsedPercent, s.FetchedAt));
+    }
+
+    [Fact]
     public async Task OlderLogsCountResetsInSecondsFromTheLineTime()
     {
         var home = Home("a");
