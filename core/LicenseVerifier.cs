@@ -42,14 +42,20 @@ public static class LicenseVerifier
         {
             var payload = Base64Url.DecodeFromChars(parts[0]);
             var signature = Base64Url.DecodeFromChars(parts[1]);
-            var signer = new Ed25519Signer();
-            signer.Init(false, Key);
-            signer.BlockUpdate(payload, 0, payload.Length);
-            if (!signer.VerifySignature(signature)) return null;
+            if (!SignedBy(Key, payload, signature)) return null;
             var read = JsonSerializer.Deserialize<LicensePayload>(payload, LicenseJson.Options);
             return read?.DeviceId == deviceId ? read : null;
         }
         catch (Exception e) when (e is FormatException or JsonException) { return null; }
+    }
+
+    /// <summary>True when <paramref name="signature"/> is the key's Ed25519 signature over <paramref name="data"/>.</summary>
+    internal static bool SignedBy(Ed25519PublicKeyParameters key, byte[] data, byte[] signature)
+    {
+        var signer = new Ed25519Signer();
+        signer.Init(false, key);
+        signer.BlockUpdate(data, 0, data.Length);
+        return signer.VerifySignature(signature);
     }
 
     /// <summary>

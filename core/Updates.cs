@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 
 namespace SessionsPro.Core;
 
@@ -47,10 +45,7 @@ public static class Updates
         {
             var bytes = File.ReadAllBytes(path);
             if (bytes.Length != manifest.Length) return false;
-            var signer = new Ed25519Signer();
-            signer.Init(false, new Ed25519PublicKeyParameters(Convert.FromBase64String(publicKeyBase64)));
-            signer.BlockUpdate(bytes, 0, bytes.Length);
-            return signer.VerifySignature(Convert.FromBase64String(manifest.Signature));
+            return LicenseVerifier.SignedBy(new(Convert.FromBase64String(publicKeyBase64)), bytes, Convert.FromBase64String(manifest.Signature));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or FormatException or ArgumentException)
         {
