@@ -912,6 +912,8 @@ public partial class MainWindow : Window
         ChatGPTWindows.ForceQuit(p);
 
         var all = Profiles.Where(x => x.Id != p.Id).ToList();
+        // The primary mark passes to the first remaining profile, so exactly one stays primary.
+        if (p.IsPrimary && all.Count > 0) all[0].IsPrimary = true;
         // The folder is deleted only after the list without this profile is saved, so a failed
         // save keeps both.
         if (!SaveProfiles(all)) return;
