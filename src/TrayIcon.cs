@@ -6,8 +6,8 @@ using SessionsPro.Core.Usage;
 namespace SessionsPro.App;
 
 /// <summary>
-/// The tray icon and its right-click menu. The menu is the app's main interface
-/// (spec 3.1): one entry per profile that opens it.
+/// The tray icon and its right-click menu. The menu is the app's main interface:
+/// one entry per profile that opens it.
 /// </summary>
 internal sealed class TrayIcon : IDisposable
 {
@@ -38,7 +38,7 @@ internal sealed class TrayIcon : IDisposable
         // The menu is rebuilt on every open, so running state and usage lines are current when
         // shown.
         _icon.ContextMenuStrip.Opening += (_, _) => BuildMenu();
-        // Keep 5-hour usage live while the menu is open (spec).
+        // Keep 5-hour usage live while the menu is open.
         _icon.ContextMenuStrip.Closed += (_, _) => _app.Usage.Service.MeterOpen = _app.MainWindowOpen;
         _icon.MouseClick += (_, e) =>
         {
@@ -112,7 +112,7 @@ internal sealed class TrayIcon : IDisposable
         // whether the main window is open.
         usage.Service.MeterOpen = true;
 
-        // Quick switch to the account with the most 5-hour room (spec).
+        // Quick switch to the account with the most 5-hour room.
         if (usage.MostRoom(profiles) is (var best, var headroom))
         {
             menu.Items.Add($"Open account with most room ({best.DisplayName}, {UsageFormat.Percent(headroom)} left)",

@@ -35,7 +35,7 @@ internal sealed class UpdateController
     }
 
     /// The update feed URL — `SESSIONSPRO_UPDATE_FEED` overrides it (testing),
-    /// and the MSIX build never updates itself (Store owns that, S5.1.3).
+    /// and the MSIX build never updates itself (Store owns that).
     static string? Feed
     {
         get
