@@ -8,7 +8,7 @@ namespace SessionsPro.App;
 static class Log
 {
     static readonly object Gate = new();
-    static readonly string File_ = Path.Combine(
+    static readonly string LogPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "SessionsProForCodex", "logs", "app.log");
 
@@ -18,12 +18,12 @@ static class Log
         {
             lock (Gate)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(File_)!);
-                var file = new FileInfo(File_);
+                Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
+                var file = new FileInfo(LogPath);
                 // Past about 1 MB the log moves to app.log.1, replacing the older copy, so at most
                 // about 2 MB is kept.
-                if (file.Exists && file.Length > 1_000_000) File.Move(File_, File_ + ".1", overwrite: true);
-                File.AppendAllText(File_, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
+                if (file.Exists && file.Length > 1_000_000) File.Move(LogPath, LogPath + ".1", overwrite: true);
+                File.AppendAllText(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
             }
         }
         catch (IOException) { }          // never let logging break the app (disk full / file locked)

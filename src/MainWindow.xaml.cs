@@ -473,10 +473,10 @@ public partial class MainWindow : Window
                 break;
         }
 
-        bool licensed_ = license.IsLicensed;
-        KeyEntry.Visibility = licensed_ ? Visibility.Collapsed : Visibility.Visible;
-        BuyButton.Visibility = licensed_ ? Visibility.Collapsed : Visibility.Visible;
-        DeactivateButton.Visibility = licensed_ ? Visibility.Visible : Visibility.Collapsed;
+        bool isLicensed = license.IsLicensed;
+        KeyEntry.Visibility = isLicensed ? Visibility.Collapsed : Visibility.Visible;
+        BuyButton.Visibility = isLicensed ? Visibility.Collapsed : Visibility.Visible;
+        DeactivateButton.Visibility = isLicensed ? Visibility.Visible : Visibility.Collapsed;
         ActivateButton.IsEnabled = !license.Busy;
         BuyButton.Content = license.WaitingForPayment ? "Reopen checkout" : "Buy for $15";
         LicenseMessage.Text = license.WaitingForPayment

@@ -55,10 +55,10 @@ internal sealed class UpdateController
         _ = Task.Run(async () =>
         {
             // Downloads left by an earlier run are stale.
-            string stateDirectory = Path.Combine(_services.StateDirectory, "updates");
+            string updatesDirectory = Path.Combine(_services.StateDirectory, "updates");
             // Cleanup runs before the delay, so stale installers go even if the check fails.
-            if (Directory.Exists(stateDirectory))
-                foreach (string stale in Directory.EnumerateFiles(stateDirectory)) TryDelete(stale);
+            if (Directory.Exists(updatesDirectory))
+                foreach (string stale in Directory.EnumerateFiles(updatesDirectory)) TryDelete(stale);
 
             await Task.Delay(TimeSpan.FromSeconds(8));
             await CheckAsync(userInitiated: false);
