@@ -19,7 +19,7 @@ public partial class App : Application
     /// </summary>
     private static readonly string PipeName = SessionsPro.Core.SingleInstance.PipeName(CurrentUserSid(), CurrentSessionId());
 
-    private System.Threading.Mutex? _mutex;
+    private Mutex? _mutex;
     private AppController? _controller;
 
     /// <summary>
@@ -54,7 +54,7 @@ public partial class App : Application
         var args = ActivationArguments(e.Args);
         // The mutex is created already owned and held until exit. A second copy finds it taken and
         // sends its arguments on rather than starting a second tray.
-        _mutex = new System.Threading.Mutex(true, @"Local\SessionsProForCodex.SingleInstance", out var firstInstance);
+        _mutex = new Mutex(true, @"Local\SessionsProForCodex.SingleInstance", out var firstInstance);
         if (!firstInstance)
         {
             ForwardToFirstInstance(args);

@@ -156,7 +156,7 @@ internal static class ChatGPTWindows
                 await process.WaitForExitAsync(wait.Token);
             }
             catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException
-                                       or System.ComponentModel.Win32Exception or AggregateException)
+                                       or Win32Exception or AggregateException)
             {
                 Log.Write("quit ChatGPT: " + ex.Message);
             }

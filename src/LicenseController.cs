@@ -1,11 +1,8 @@
 using System.Diagnostics;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using Drawing = System.Drawing;
 using SessionsPro.Core;
 using static SessionsPro.Core.LicenseClient;
-using Forms = System.Windows.Forms;
 
 namespace SessionsPro.App;
 

@@ -84,7 +84,7 @@ internal sealed class UpdateController
         catch (Exception exception)
         {
             Log.Write("update check failed: " + exception.Message);
-            if (userInitiated) OnUi(() => System.Windows.MessageBox.Show(
+            if (userInitiated) OnUi(() => MessageBox.Show(
                 "Couldn't check for updates. Check your internet connection and try again.",
                 "Sessions Pro for Codex"));
             return;
@@ -94,7 +94,7 @@ internal sealed class UpdateController
         Log.Write($"update check: current {_services.AppVersion}, available {manifest.Version}");
         if (!newer)
         {
-            if (userInitiated) OnUi(() => System.Windows.MessageBox.Show(
+            if (userInitiated) OnUi(() => MessageBox.Show(
                 $"You have the latest version ({_services.AppVersion}).",
                 "Sessions Pro for Codex"));
             return;
@@ -197,7 +197,7 @@ internal sealed class UpdateController
     }
 
     private static void OnUi(Action action) =>
-        System.Windows.Application.Current?.Dispatcher.BeginInvoke(action);
+        Application.Current?.Dispatcher.BeginInvoke(action);
 
     private static void TryDelete(string path)
     {
