@@ -297,14 +297,14 @@ public partial class MainWindow : Window
             var row = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
 
             var header = new DockPanel();
-            var percent = new System.Windows.Controls.TextBlock
+            var percent = new TextBlock
             {
                 Text = UsageFormat.Percent(window.UsedPercent) + " used",
                 Opacity = stale ? 0.6 : 1,
             };
             DockPanel.SetDock(percent, Dock.Right);
             header.Children.Add(percent);
-            header.Children.Add(new System.Windows.Controls.TextBlock
+            header.Children.Add(new TextBlock
             {
                 Text = window.Title,
             });
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
 
             // The bar itself, filled to how much of the window is used and tinted by how close that
             // is — the same three bands as on the list rows, so this reads the same way everywhere.
-            var bar = new System.Windows.Controls.ProgressBar
+            var bar = new ProgressBar
             {
                 Maximum = 100,
                 Value = window.UsedPercent,
@@ -333,7 +333,7 @@ public partial class MainWindow : Window
                     ? "Starts when you next use Codex" // an idle session has nothing upstream to reset
                     : null;
             if (detail is not null)
-                row.Children.Add(new System.Windows.Controls.TextBlock
+                row.Children.Add(new TextBlock
                 {
                     Text = detail,
                     Foreground = (WpfMedia.Brush)FindResource("Muted"),
@@ -521,7 +521,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void BuildSwatches(System.Windows.Controls.WrapPanel panel, ProfileColor selected, Action<ProfileColor> pick)
+    private void BuildSwatches(WrapPanel panel, ProfileColor selected, Action<ProfileColor> pick)
     {
         panel.Children.Clear();
         foreach (var color in Enum.GetValues<ProfileColor>())
@@ -551,17 +551,15 @@ public partial class MainWindow : Window
                 ToolTip = color.ToString(),
             };
             button.Template = MinimalButtonTemplate();
-            // A copy per pass keeps each click bound to its own color.
-            var captured = color;
-            button.Click += (_, _) => pick(captured);
+            button.Click += (_, _) => pick(color);
             panel.Children.Add(button);
         }
     }
 
-    private static System.Windows.Controls.ControlTemplate MinimalButtonTemplate()
+    private static ControlTemplate MinimalButtonTemplate()
     {
-        var template = new System.Windows.Controls.ControlTemplate(typeof(Button));
-        template.VisualTree = new FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
+        var template = new ControlTemplate(typeof(Button));
+        template.VisualTree = new FrameworkElementFactory(typeof(ContentPresenter));
         return template;
     }
 
@@ -587,7 +585,7 @@ public partial class MainWindow : Window
 
     // MARK: Events
 
-    private void ProfilesList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void ProfilesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Changes raised while Refresh assigns the selection are ignored, so only the user's
         // clicks change the selection or leave the form or settings.
@@ -679,8 +677,8 @@ public partial class MainWindow : Window
     /// <returns>True when the profile was created. False covers every "nothing happened" exit — ChatGPT
     /// still running and not quit, missing data, a duplicate name, a folder that couldn't be
     /// created, or a copy that failed (which cleans up the half-copied folder).</returns>
-    private async Task<bool> MoveAsync(string name, ProfileColor color, Button button, System.Windows.Controls.ProgressBar bar,
-        System.Windows.Controls.TextBlock status)
+    private async Task<bool> MoveAsync(string name, ProfileColor color, Button button, ProgressBar bar,
+        TextBlock status)
     {
         var chatgpt = _app.Services.ChatGPT;
         if (chatgpt is null) { RefreshBanner(); return false; }

@@ -110,7 +110,7 @@ internal sealed class WindowTitler : IDisposable
         // Titles already ending in our suffix are left alone, which stops our own name-change
         // events from appending it again.
         if (title.EndsWith(" — " + profile.DisplayName, StringComparison.Ordinal)) return;  // our own title
-        if (_setsThisMinute.TryGetValue(hwnd, out var n) == false) n = 0;
+        var n = _setsThisMinute.GetValueOrDefault(hwnd);
         // At most 10 rewrites per window each minute, which stops a tug of war with an app that
         // keeps resetting its title.
         if (n >= 10) return;
